@@ -28,7 +28,7 @@ public class FeatureTests
 
     private static void WriteSettings(bool installProfiler)
     {
-        HybridProviderSettings settings = new HybridProviderSettings { ADConnectionString = "LDAP://directory/dc=catalyst,dc=test", InstallHybridProfiler = installProfiler };
+        HybridProviderSettings settings = new HybridProviderSettings { ADConnectionString = "LDAP://directory/dc=catalyst,dc=test", ADPassword = "p&ss\"word", InstallHybridProfiler = installProfiler };
         File.WriteAllText(SettingsFile, HybridProviderSettings.SerializeSettings(settings));
     }
 
@@ -66,6 +66,7 @@ public class FeatureTests
         foreach (string name in FormsMods)
             Assert.True(Holds(app, name) && !Holds(SPAdministrationWebApplication.Local, name), name);
         Assert.Contains(app.WebConfigModifications, m => m.Value == "<add name=\"HybridProvider_ADServer\" connectionString=\"LDAP://directory/dc=catalyst,dc=test\" />");
+        Assert.Contains(app.WebConfigModifications, m => m.Value == "<add key=\"HybridProvider_ADPassword\" value=\"p&amp;ss&quot;word\" />");
         Assert.Equal("hybridprovider:admin", app.Sites[0].Owner.LoginName);
         Assert.False(File.Exists(SettingsFile));
 
