@@ -67,6 +67,7 @@ public class FeatureTests
             Assert.True(Holds(app, name) && !Holds(SPAdministrationWebApplication.Local, name), name);
         Assert.Contains(app.WebConfigModifications, m => m.Value == "<add name=\"HybridProvider_ADServer\" connectionString=\"LDAP://directory/dc=catalyst,dc=test\" />");
         Assert.Contains(app.WebConfigModifications, m => m.Value == "<add key=\"HybridProvider_ADPassword\" value=\"p&amp;ss&quot;word\" />");
+        Assert.Equal(app.WebConfigModifications.Count, app.WebConfigModifications.Select(m => m.Sequence).Distinct().Count());
         Assert.Equal("hybridprovider:admin", app.Sites[0].Owner.LoginName);
         Assert.False(File.Exists(SettingsFile));
 
