@@ -17,7 +17,7 @@ public class ActiveDirectoryMembershipProvider : System.Web.Security.ActiveDirec
     {
         this.providerName = name;
         this.connectionString = ConfigurationManager.ConnectionStrings[config["connectionStringName"]].ConnectionString;
-        this.usernameAttribute = config["attributeMapUsername"] ?? "userPrincipalName";
+        this.usernameAttribute = config["attributeMapUsername"];
     }
 
     private static string Escape(string value, bool wildcards)
