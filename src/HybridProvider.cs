@@ -68,8 +68,8 @@ namespace Catalyst.SharePoint.Authentication
 
         public override MembershipUser GetUser(object providerUserKey, bool userIsOnline)
         {
-            MembershipUser user = _sqlProvider.GetUser(providerUserKey, userIsOnline);
-            if (user == null)
+            MembershipUser user = providerUserKey is Guid ? _sqlProvider.GetUser(providerUserKey, userIsOnline) : null;
+            if (user == null && !(providerUserKey is Guid))
                 user = _adProvider.GetUser(providerUserKey, userIsOnline);
             return user;
         }
@@ -102,7 +102,10 @@ namespace Catalyst.SharePoint.Authentication
             {
                 foreach (MembershipUser user in members2)
                 {
-                    members.Add(user);
+                    if (members[user.UserName] == null)
+                        members.Add(user);
+                    else
+                        counter--;
                 }
             }
             counter += totalRecords;
@@ -122,7 +125,10 @@ namespace Catalyst.SharePoint.Authentication
             {
                 foreach (MembershipUser user in members2)
                 {
-                    members.Add(user);
+                    if (members[user.UserName] == null)
+                        members.Add(user);
+                    else
+                        counter--;
                 }
             }
             counter += totalRecords;
@@ -142,7 +148,10 @@ namespace Catalyst.SharePoint.Authentication
             {
                 foreach (MembershipUser user in members2)
                 {
-                    members.Add(user);
+                    if (members[user.UserName] == null)
+                        members.Add(user);
+                    else
+                        counter--;
                 }
             }
             counter += totalRecords;
@@ -208,7 +217,7 @@ namespace Catalyst.SharePoint.Authentication
 
         public override int GetNumberOfUsersOnline()
         {
-            return _adProvider.GetNumberOfUsersOnline() + _sqlProvider.GetNumberOfUsersOnline();
+            return _sqlProvider.GetNumberOfUsersOnline();
         }
 
         public override string GetPassword(string username, string answer)

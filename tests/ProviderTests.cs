@@ -46,24 +46,29 @@ public class ProviderTests
         Assert.Equal("grace", Membership.GetUser(grace.ProviderUserKey).UserName);
         Assert.Equal("bob", Membership.GetUser(Membership.GetUser("bob").ProviderUserKey).UserName);
         Assert.Null(Membership.GetUser("nobody"));
+        Assert.Null(Membership.GetUser(Guid.NewGuid()));
     }
 
     [Fact]
     public void FindAndListAcrossBothStores()
     {
         CreateFormsUser("anna");
+        CreateFormsUser("carol");
         int total;
         MembershipUserCollection found = Provider.FindUsersByName("a%", 0, int.MaxValue, out total);
         Assert.Equal(new[] { "anna", "alice" }, Names(found));
         Assert.Equal(2, total);
         Assert.Equal(new[] { "anna" }, Names(Provider.FindUsersByName("anna", 0, int.MaxValue, out total)));
         Assert.Equal(new[] { "carol" }, Names(Provider.FindUsersByEmail("c*@catalyst.test", 0, int.MaxValue, out total)));
+        Assert.Equal(new[] { "carol" }, Names(Provider.FindUsersByName("carol", 0, int.MaxValue, out total)));
+        Assert.Equal(1, total);
+        Assert.Equal(new[] { "carol" }, Names(Provider.FindUsersByEmail("carol%", 0, int.MaxValue, out total)));
 
         MembershipUserCollection all = Provider.GetAllUsers(0, int.MaxValue, out total);
         string[] sql = Names(Provider.GetAllUsers(HybridProvider.ProviderType.SQL));
         string[] ad = Names(Provider.GetAllUsers(HybridProvider.ProviderType.AD));
-        Assert.Equal(sql.Length + ad.Length, total);
-        Assert.Equal(sql.Concat(ad), Names(all));
+        Assert.Equal(sql.Concat(ad.Except(sql)), Names(all));
+        Assert.Equal(all.Count, total);
         Assert.Equal(Names(all), Names(Provider.GetAllUsers(HybridProvider.ProviderType.SQLandAD)));
         Assert.Contains("anna", sql);
         Assert.Equal(new[] { "alice", "bob", "carol" }, ad);

@@ -2,11 +2,13 @@
 // unimplemented stub. In the global namespace, so HybridProvider's `new ActiveDirectoryMembershipProvider()`
 // binds to it. It searches the directory that the connection string names (stubs/ldap) without binding,
 // and binds as a user's DN only to check its password: Mono's client can't bind as DOMAIN\user.
+// As in Active Directory, a user's key is its security identifier and the online count is not supported.
 using System;
 using System.Collections.Specialized;
 using System.Configuration;
 using System.DirectoryServices;
 using System.Linq;
+using System.Security.Principal;
 using System.Web.Security;
 
 public class ActiveDirectoryMembershipProvider : System.Web.Security.ActiveDirectoryMembershipProvider
@@ -29,7 +31,7 @@ public class ActiveDirectoryMembershipProvider : System.Web.Security.ActiveDirec
     private SearchResultCollection Search(string filter)
     {
         DirectorySearcher searcher = new DirectorySearcher(new DirectoryEntry(this.connectionString), string.Format("(&(objectClass=user){0})", filter));
-        searcher.PropertiesToLoad.AddRange(new[] { this.usernameAttribute, "mail", "whenChanged", "lastLogon", "entryUUID", "entryDN" });
+        searcher.PropertiesToLoad.AddRange(new[] { this.usernameAttribute, "mail", "whenChanged", "lastLogon", "objectSid", "entryDN" });
         return searcher.FindAll();
     }
 
@@ -51,7 +53,7 @@ public class ActiveDirectoryMembershipProvider : System.Web.Security.ActiveDirec
         string lastLogon = Get(result, "lastLogon"), whenChanged = Get(result, "whenChanged");
         DateTime lastLogin = lastLogon == null ? DateTime.MinValue : DateTime.FromFileTime(long.Parse(lastLogon));
         DateTime changed = whenChanged == null ? DateTime.MinValue : Convert.ToDateTime(whenChanged);
-        return new MembershipUser(this.providerName, Get(result, this.usernameAttribute), new Guid(Get(result, "entryUUID")), Get(result, "mail"),
+        return new MembershipUser(this.providerName, Get(result, this.usernameAttribute), new SecurityIdentifier(Get(result, "objectSid")), Get(result, "mail"),
             null, null, true, false, DateTime.MinValue, lastLogin, lastLogin, changed, DateTime.MinValue);
     }
 
@@ -88,7 +90,9 @@ public class ActiveDirectoryMembershipProvider : System.Web.Security.ActiveDirec
 
     public override MembershipUser GetUser(object providerUserKey, bool userIsOnline)
     {
-        return this.ToUser(this.SearchOne("entryUUID", providerUserKey.ToString()));
+        if (!(providerUserKey is SecurityIdentifier))
+            throw new ArgumentException("The provider user key is not a security identifier.", "providerUserKey");
+        return this.ToUser(this.SearchOne("objectSid", providerUserKey.ToString()));
     }
 
     public override string GetUserNameByEmail(string email)
@@ -114,6 +118,6 @@ public class ActiveDirectoryMembershipProvider : System.Web.Security.ActiveDirec
 
     public override int GetNumberOfUsersOnline()
     {
-        return this.Search(string.Format("(lastLogon>={0})", DateTime.Now.AddMinutes(-Membership.UserIsOnlineTimeWindow).ToFileTime())).Count;
+        throw new NotSupportedException("Active Directory does not count the users online.");
     }
 }

@@ -139,6 +139,8 @@ public class SqlMembershipProvider : System.Web.Security.SqlMembershipProvider
 
     public override MembershipUser GetUser(object providerUserKey, bool userIsOnline)
     {
+        if (!(providerUserKey is Guid))
+            throw new ArgumentException("The provider user key is not a Guid.", "providerUserKey");
         Account account = this.Accounts.Values.FirstOrDefault(a => a.Key.Equals(providerUserKey));
         return account == null ? null : this.GetUser(account.UserName, userIsOnline);
     }
