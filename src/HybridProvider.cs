@@ -306,7 +306,7 @@ namespace Catalyst.SharePoint.Authentication
 
         public static string GetDomainlessLoginName(string loginName)
         {
-            return loginName.Replace(@"hybridprovider" + ":", string.Empty).Replace(string.Format(@"{0}\",System.Environment.UserDomainName), string.Empty);
+            return loginName.Replace("hybridprovider:", string.Empty).Replace(string.Format(@"{0}\",System.Environment.UserDomainName), string.Empty);
         }
 
         public static bool FeatureIsInstalledOnOnlyOneWebApp(string featureDisplayName)
