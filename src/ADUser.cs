@@ -28,7 +28,7 @@ namespace Catalyst.SharePoint.Authentication
             Properties = new Dictionary<string, string>();
             UserName = ADHelpers.GetPropertyFromResult(sr, "samaccountname");
             LastUpdatedDate = Convert.ToDateTime(ADHelpers.GetPropertyFromResult(sr, "whenchanged"));
-            LastActivityDate = ADHelpers.GetDateTimeFromWindowsFileDate((ADHelpers.GetPropertyFromResult(sr, "lastlogon")));
+            LastActivityDate = ADHelpers.GetDateTimeFromWindowsFileDate(ADHelpers.GetPropertyFromResult(sr, "lastlogon"));
             using (DirectorySearcher searcher = new DirectorySearcher(sr.GetDirectoryEntry()))
             {
                 var result = searcher.FindOne();
